@@ -80,7 +80,7 @@ namespace PJT_C_U.Classes
                         ns.WriteByte((byte)FileProtocol.UpdatePC);
 
                         byte[] response = new byte[4];
-                        ns.Read(response, 0, response.Length);
+                        response = new BinaryReader(ns).ReadBytes(response.Length);
                         this._totalFileCount = BitConverter.ToInt32(response, 0);
 
                         for (int i = 0; i < this._totalFileCount; i++)
@@ -135,7 +135,7 @@ namespace PJT_C_U.Classes
                         ns.WriteByte((byte)FileProtocol.UpdatePC);
 
                         byte[] response = new byte[4];
-                        ns.Read(response, 0, response.Length);
+                        response = new BinaryReader(ns).ReadBytes(response.Length);
                         this._totalFileCount = BitConverter.ToInt32(response, 0);
 
                         for (int i = 0; i < this._totalFileCount; i++)
@@ -174,6 +174,8 @@ namespace PJT_C_U.Classes
                                     while (totalBytesReceived < fileLength)
                                     {
                                         bytesRead = ns.Read(buffer, 0, buffer.Length);
+                                        if (bytesRead == 0)
+                                            throw new EndOfStreamException();
                                         writer.Write(buffer, 0, bytesRead);
                                         writer.Flush();
                                         totalBytesReceived += bytesRead;
@@ -207,9 +209,9 @@ namespace PJT_C_U.Classes
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                throw;
             }
         }
 

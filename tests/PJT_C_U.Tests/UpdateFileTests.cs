@@ -4,7 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using PJT_C_U.Classes;
 using Xunit;
 
@@ -62,6 +64,33 @@ namespace PJT_C_U.Tests
 
             Assert.False(updateFile.CheckFile());
             Assert.ThrowsAny<SocketException>(() => updateFile.DownloadUpdateFile());
+        }
+
+        [Fact]
+        public void ServerClosesBeforeTheFileEnds_DownloadUpdateFileThrows()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, _port);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (NetworkStream ns = client.GetStream())
+                {
+                    ns.ReadByte();
+                    ns.Write(BitConverter.GetBytes(1), 0, 4);
+                    byte[] header = Encoding.Unicode.GetBytes("100|cut.bin|20250304050607|");
+                    ns.Write(header, 0, header.Length);
+                    ns.ReadByte();
+                    ns.Write(new byte[10], 0, 10);
+                }
+            });
+            Directory.SetCurrentDirectory(_clientFolder);
+
+            Task download = Task.Run(() => new UpdateFile("127.0.0.1", _port).DownloadUpdateFile());
+            bool ended = ((IAsyncResult)download).AsyncWaitHandle.WaitOne(10000);
+            listener.Stop();
+            Assert.True(ended);
+            Assert.IsAssignableFrom<IOException>(download.Exception.InnerException);
         }
 
         [Fact]
