@@ -15,12 +15,12 @@ namespace PJT_C_U.Classes
         public int CurrentFilePosition { get; } = 0;
         public string CurrentFileName { get; } = "";
 
-        public FileTransferProgressChangedEventArgs(int totalFileCount, int currentFilePosition, long currentFileTotalBytes, long currentFileTransferredByes, string currentFileName)
+        public FileTransferProgressChangedEventArgs(int totalFileCount, int currentFilePosition, long currentFileTotalBytes, long currentFileTransferredBytes, string currentFileName)
         {
             TotalFileCount = totalFileCount;
             CurrentFilePosition = currentFilePosition;
             CurrentFileTotalBytes = currentFileTotalBytes;
-            CurrentFileTransferredBytes = currentFileTransferredByes;
+            CurrentFileTransferredBytes = currentFileTransferredBytes;
             CurrentFileName = currentFileName;
         }
 
@@ -88,11 +88,11 @@ namespace PJT_C_U.Classes
                             byte[] buffer = new byte[Global.SocketBufferSize];
                             int bytesRead = ns.Read(buffer, 0, buffer.Length);
 
-                            string[] receivedX = (Encoding.Unicode.GetString(buffer, 0, bytesRead).Trim().Split('|'));
-                            long fileLength = receivedX[0].To<long>();
-                            string fileName = receivedX[1];
-                            string lastModifed = receivedX[2];
-                            string directory = receivedX[3];
+                            string[] received = (Encoding.Unicode.GetString(buffer, 0, bytesRead).Trim().Split('|'));
+                            long fileLength = received[0].To<long>();
+                            string fileName = received[1];
+                            string lastModified = received[2];
+                            string directory = received[3];
 
                             string saveDirectory = Directory.GetCurrentDirectory() + directory;
 
@@ -101,7 +101,7 @@ namespace PJT_C_U.Classes
                             var file = new FileInfo(savePath);
                             if (IsInsideDirectory(saveDirectory, Directory.GetCurrentDirectory()) &&
                                 IsInsideDirectory(savePath, Directory.GetCurrentDirectory()) &&
-                                (!file.Exists || file.LastWriteTimeUtc.ToString(Global.DateFormat) != lastModifed))
+                                (!file.Exists || file.LastWriteTimeUtc.ToString(Global.DateFormat) != lastModified))
                             {
                                 ns.WriteByte((byte)FileProtocol.Cancel);
                                 return true;
@@ -143,11 +143,11 @@ namespace PJT_C_U.Classes
                             byte[] buffer = new byte[Global.SocketBufferSize];
                             int bytesRead = ns.Read(buffer, 0, buffer.Length);
 
-                            string[] receivedX = (Encoding.Unicode.GetString(buffer, 0, bytesRead).Trim().Split('|'));
-                            long fileLength = receivedX[0].To<long>();
-                            string fileName = receivedX[1];
-                            string lastModifed = receivedX[2];
-                            string directory = receivedX[3];
+                            string[] received = (Encoding.Unicode.GetString(buffer, 0, bytesRead).Trim().Split('|'));
+                            long fileLength = received[0].To<long>();
+                            string fileName = received[1];
+                            string lastModified = received[2];
+                            string directory = received[3];
 
                             string saveDirectory = Directory.GetCurrentDirectory() + directory;
 
@@ -156,7 +156,7 @@ namespace PJT_C_U.Classes
                             var file = new FileInfo(savePath);
                             if (IsInsideDirectory(saveDirectory, Directory.GetCurrentDirectory()) &&
                                 IsInsideDirectory(savePath, Directory.GetCurrentDirectory()) &&
-                                (!file.Exists || file.LastWriteTimeUtc.ToString(Global.DateFormat) != lastModifed))
+                                (!file.Exists || file.LastWriteTimeUtc.ToString(Global.DateFormat) != lastModified))
                             {
                                 if (!Directory.Exists(saveDirectory))
                                     Directory.CreateDirectory(saveDirectory);
@@ -184,8 +184,8 @@ namespace PJT_C_U.Classes
                                         {
                                             if (FileTransferProgressChanged != null)
                                             {
-                                                FileTransferProgressChangedEventArgs ex = new FileTransferProgressChangedEventArgs(this._totalFileCount, i + 1, fileLength, totalBytesReceived, fileName);
-                                                FileTransferProgressChanged.Invoke(this, ex);
+                                                FileTransferProgressChangedEventArgs args = new FileTransferProgressChangedEventArgs(this._totalFileCount, i + 1, fileLength, totalBytesReceived, fileName);
+                                                FileTransferProgressChanged.Invoke(this, args);
                                             }
 
                                             stopwatch.Restart();
@@ -193,7 +193,7 @@ namespace PJT_C_U.Classes
                                     }
                                 }
 
-                                DateTime lastWriteTime = DateTime.ParseExact(lastModifed, Global.DateFormat, null);
+                                DateTime lastWriteTime = DateTime.ParseExact(lastModified, Global.DateFormat, null);
                                 file.LastWriteTimeUtc = lastWriteTime;
 
                                 ns.WriteByte((byte)FileProtocol.ETX);
