@@ -31,8 +31,7 @@ namespace PJT_C_U.Classes
                 if (CurrentFileTotalBytes == 0)
                     return 0;
 
-                int result = (int)Math.Round((((double)CurrentFileTransferredBytes / (double)CurrentFileTotalBytes) * 100), 0);
-                return result;
+                return (int)Math.Round((double)CurrentFileTransferredBytes / CurrentFileTotalBytes * 100, 0);
             }
         }
     }
@@ -79,8 +78,7 @@ namespace PJT_C_U.Classes
                         ns.ReadTimeout = Global.SocketTimeout;
                         ns.WriteByte((byte)FileProtocol.UpdatePC);
 
-                        byte[] response = new byte[4];
-                        response = new BinaryReader(ns).ReadBytes(response.Length);
+                        byte[] response = new BinaryReader(ns).ReadBytes(4);
                         this._totalFileCount = BitConverter.ToInt32(response, 0);
 
                         for (int i = 0; i < this._totalFileCount; i++)
@@ -88,7 +86,7 @@ namespace PJT_C_U.Classes
                             byte[] buffer = new byte[Global.SocketBufferSize];
                             int bytesRead = ns.Read(buffer, 0, buffer.Length);
 
-                            string[] received = (Encoding.Unicode.GetString(buffer, 0, bytesRead).Trim().Split('|'));
+                            string[] received = Encoding.Unicode.GetString(buffer, 0, bytesRead).Trim().Split('|');
                             long fileLength = received[0].To<long>();
                             string fileName = received[1];
                             string lastModified = received[2];
@@ -134,8 +132,7 @@ namespace PJT_C_U.Classes
                         ns.ReadTimeout = Global.SocketTimeout;
                         ns.WriteByte((byte)FileProtocol.UpdatePC);
 
-                        byte[] response = new byte[4];
-                        response = new BinaryReader(ns).ReadBytes(response.Length);
+                        byte[] response = new BinaryReader(ns).ReadBytes(4);
                         this._totalFileCount = BitConverter.ToInt32(response, 0);
 
                         for (int i = 0; i < this._totalFileCount; i++)
@@ -143,7 +140,7 @@ namespace PJT_C_U.Classes
                             byte[] buffer = new byte[Global.SocketBufferSize];
                             int bytesRead = ns.Read(buffer, 0, buffer.Length);
 
-                            string[] received = (Encoding.Unicode.GetString(buffer, 0, bytesRead).Trim().Split('|'));
+                            string[] received = Encoding.Unicode.GetString(buffer, 0, bytesRead).Trim().Split('|');
                             long fileLength = received[0].To<long>();
                             string fileName = received[1];
                             string lastModified = received[2];
